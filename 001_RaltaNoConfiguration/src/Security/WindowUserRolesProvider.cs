@@ -1,0 +1,249 @@
+using System;
+using System.Text;
+using System.Runtime.InteropServices;
+using System.Web;
+using System.DirectoryServices;
+
+using RaltaNo.Users;
+
+namespace RaltaNo.Configuration.Security
+{
+    class WindowUserRolesProvider : UsersRolesProvider
+    {
+        public override bool CheckPassword(string username, string password)
+        {
+            string domain = Provider.Attributes["Domain"];
+            return WindowAPI.CheckWindowUser(domain, username, password);
+        }
+
+        public override IUser GetHttpMembership(HttpContext context)
+        {
+            if (context.User.Identity.IsAuthenticated)
+            {                
+                string domain = Provider.Attributes["Domain"];
+                bool isActiveDirectory = (Provider.Attributes["ActiveDirectory"] == "true");
+                return new WindowUser(context.User.Identity.Name, domain,isActiveDirectory);
+            }
+            return null;
+        }
+        #region  WindowAPI
+
+        class WindowAPI
+        {
+            /// <summary>
+            /// 登录验证 提供严格的安全验证
+            /// </summary>
+            [DllImport("advapi32.dll",SetLastError=true)]
+            static extern bool LogonUser(string lpszUsername, string lpszDomain, string lpszPassword, int dwLogonType, int dwLogonProvider, ref IntPtr phToken);
+
+            /// <summary>
+            /// 获取个人信息
+            /// </summary>
+            [DllImport("Netapi32.dll", CharSet = CharSet.Unicode)]
+            private static extern int NetUserGetInfo(
+                [MarshalAs(UnmanagedType.LPWStr)] string servername,
+                [MarshalAs(UnmanagedType.LPWStr)] string username,
+                int level,
+                out IntPtr bufptr);
+
+            /// <summary>
+            /// 释放林外内存
+            /// </summary>
+            [DllImport("Netapi32.dll")]
+            private static extern int NetApiBufferFree(IntPtr Buffer);
+
+            /// <summary>
+            /// 获得用户组
+            /// </summary>
+            [DllImport("Netapi32.dll", CharSet = CharSet.Unicode, ExactSpelling = false)]
+            private static extern int NetUserGetLocalGroups(
+                [MarshalAs(UnmanagedType.LPWStr)] string servername,
+                [MarshalAs(UnmanagedType.LPWStr)] string username,
+                int level,
+                int flags,
+                out IntPtr bufptr,
+                int prefmaxlen,
+                out int entriesread,
+                out int totalentries);
+
+
+
+            /// <summary>
+            /// 检查用户
+            /// </summary>
+            public static bool CheckWindowUser(string lpszDomain, string username, string pasword)
+            {
+                const int LOGON32_LOGON_INTERACTIVE = 2;
+
+                const int LOGON32_PROVIDER_DEFAULT = 0;
+
+                IntPtr token = new IntPtr(0);
+                bool result = LogonUser(username, lpszDomain, pasword, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, ref token);
+                return result;
+            }
+
+            public static string GetWodinwUserInfo(string username, string domain, out string group)
+            {
+                group = string.Empty;
+                IntPtr bufPtr = IntPtr.Zero;
+                try
+                {
+                    USER_INFO_10 userInfo = new USER_INFO_10();
+                    if (NetUserGetInfo(domain, username, 10, out bufPtr) == 0)
+                    {
+                        userInfo = (USER_INFO_10)Marshal.PtrToStructure(bufPtr, typeof(USER_INFO_10));
+
+                        int entriesread;
+                        int totalentries;
+                        NetUserGetLocalGroups(domain, userInfo.usri10_name, 0, 0, out bufPtr, 1024, out entriesread, out totalentries);
+                        StringBuilder sb = new StringBuilder();
+                        if (entriesread > 0)
+                        {
+                            IntPtr groupPtr = bufPtr;
+                            for (int i = 0; i < entriesread; i++)
+                            {
+                                sb.Append(',');
+                                sb.Append(((LOCALGROUP_USERS_INFO_0)Marshal.PtrToStructure(groupPtr, typeof(LOCALGROUP_USERS_INFO_0))).groupname);
+                                groupPtr = IntPtr.Add(groupPtr, Marshal.SizeOf(typeof(LOCALGROUP_USERS_INFO_0)));
+                            }
+                        }
+                        if (sb.Length > 0)
+                            group = sb.ToString(1, sb.Length - 1);
+                        return userInfo.usri10_full_name;
+                    }
+                    return string.Empty;
+
+                }
+                finally
+                {
+                    if (bufPtr != IntPtr.Zero) NetApiBufferFree(bufPtr);
+                }
+            }
+            public static string GetActiveDirectoryUserinfo(string username,string domain, out string group)
+            {
+                DirectorySearcher searcher = new DirectorySearcher(domain);
+                searcher.Filter = "(sAMAccountName=" + EscapeLdapFilter(username) + ")";
+                try
+                {
+                    searcher.PropertiesToLoad.Add("memberOf");
+                    SearchResult reslute = searcher.FindOne();
+                    
+                    int ret = -1;
+                    int endRet = -1;
+                    DirectoryEntry p = reslute.GetDirectoryEntry();
+                    StringBuilder sb = new StringBuilder();
+
+                    foreach (object item in p.Properties["memberOf"])
+                    {
+                        string fullName = item.ToString();
+                        ret = fullName.IndexOf("=", 1);
+                        endRet = fullName.IndexOf(",", 1);
+                        if (-1 == ret)
+                        {
+                            continue;
+                        }
+                        sb.Append(fullName.Substring(ret + 1, endRet - ret - 1));
+                        sb.Append(',');
+                    }
+                    group = sb.Length > 0 ? sb.ToString(0, sb.Length - 1) : string.Empty;
+                    return p.Properties["displayName"][0].ToString();
+                }
+                finally
+                {
+                    searcher.Dispose();
+                }
+            }
+
+            static string EscapeLdapFilter(string value)
+            {
+                if (string.IsNullOrEmpty(value))
+                {
+                    return value;
+                }
+                StringBuilder sb = new StringBuilder();
+                foreach (char ch in value)
+                {
+                    switch (ch)
+                    {
+                        case '\\': sb.Append("\\5c"); break;
+                        case '*': sb.Append("\\2a"); break;
+                        case '(': sb.Append("\\28"); break;
+                        case ')': sb.Append("\\29"); break;
+                        case '\0': sb.Append("\\00"); break;
+                        default: sb.Append(ch); break;
+                    }
+                }
+                return sb.ToString();
+            }
+
+            #region  组织信息
+
+            [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+            struct USER_INFO_10
+            {
+                public string usri10_name;
+                public string usri10_comment;
+                public string usri10_usr_comment;
+                public string usri10_full_name;
+            }
+            [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+            struct LOCALGROUP_USERS_INFO_0
+            {
+                public string groupname;
+            }
+
+            #endregion
+
+        }
+        #endregion
+
+        #region  WindowUser
+
+        class WindowUser : IUser
+        {
+            string roles;
+            string _Alias;
+            string _username;
+
+            public WindowUser(string username, string domain, bool isActiveDirectory)
+            {
+                _username = username;
+                if (isActiveDirectory)
+                {
+                    _Alias = WindowAPI.GetActiveDirectoryUserinfo(username, domain, out roles);
+                }
+                else
+                {
+                    _Alias = WindowAPI.GetWodinwUserInfo(username, domain, out roles);
+                }
+            }
+
+            string IUser.Alias
+            {
+                get { return _Alias; }
+            }
+
+            string IUser.Username
+            {
+                get { return _username; }
+            }
+
+            bool IUser.IsInRole(string role)
+            {
+
+                if (string.IsNullOrEmpty(role))
+                {
+                    return false;
+                }
+
+                if (string.IsNullOrEmpty(roles))
+                {
+                    return false;
+                }
+                string roleStr = "," + roles + ",";
+                return roleStr.IndexOf("," + role + ",") > -1;
+            }
+        }
+        #endregion
+    }
+}
