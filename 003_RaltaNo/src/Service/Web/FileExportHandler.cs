@@ -63,10 +63,9 @@ namespace RaltaNo.Service.Web
                 if (context.Request.Headers["Range"]!=null)
                 {
                     context.Response.StatusCode = 206;
-                    // Only the form "bytes=N-" is handled: the dash is removed and N parsed, so
-                    // "bytes=100-" starts at 100. Ranges with an end value become a single wrong
-                    // number or throw.
-                    lstartpos = long.Parse(context.Request.Headers["Range"].Replace("bytes=", "").Replace("-", ""));
+                    // The start is the number before the dash: "bytes=100-" and "bytes=100-199"
+                    // both start at 100, and the rest of the file is sent.
+                    lstartpos = long.Parse(context.Request.Headers["Range"].Replace("bytes=", "").Split('-')[0]);
                 }
                 if (lstartpos != 0)
                 {

@@ -98,4 +98,14 @@ namespace RaltaNo.Service.Web
             context.Response.StatusCode = 404;
         }
     }
+
+    /// <summary>
+    /// The top ProviderFileHandler that web.config creates: no one hands it a Provider, so it
+    /// takes its file directly, ~/App_Data/RaltaNo/handler.xml, and the request's first segment
+    /// names the handler.
+    /// </summary>
+    public class WebProviderFileHandler : ProviderFileHandler
+    {
+        public WebProviderFileHandler() : base("~/App_Data/RaltaNo/handler.xml", 0) { }
+    }
 }
