@@ -23,7 +23,7 @@ namespace RaltaNo.Common
         }
 
         /// <summary>
-        /// 请求路径的第一段(~/ 之后从0开始计数)
+        /// Segment 1 of the app-relative path: "ely" of "~/ent/ely/find".
         /// </summary>
         public static string GetRequestPrefix(HttpRequest request)
         {
