@@ -315,7 +315,7 @@ namespace RaltaNo.Enterprise
             string total = Request.Params.Get("total");
             if (!string.IsNullOrEmpty(root))
             {
-                sbuilder.AppendFormat("'{0}':", root);
+                sbuilder.AppendFormat("'{0}':", HttpUtility.JavaScriptStringEncode(root));
             }
             else
             {

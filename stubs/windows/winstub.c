@@ -100,6 +100,12 @@ int LogonUser(const char *username, const char *domain, const char *password, in
     return 1;
 }
 
+/* The token of LogonUser holds nothing to release. */
+int CloseHandle(void *handle)
+{
+    return handle != NULL;
+}
+
 /* Level 10: name, comment, user comment, full name. */
 int NetUserGetInfo(const wchar16 *servername, const wchar16 *username, int level, void **bufptr)
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Data.SqlClient;
 using System.Data.SQLite;
 using RaltaNo.Configuration.Sql;
 using RaltaNo.Data;
@@ -28,7 +29,8 @@ namespace RaltaNo.Tests
     /// <summary>
     /// OleDbProvider keeping its paged command. Mono does not implement System.Data.OleDb (its
     /// commands and connections throw NotImplementedException), so the command is a SQLite one,
-    /// which fails on the Jet text, and each value goes in under the "?" that OleDbProvider gives.
+    /// which fails on the Jet text, and each value goes in unnamed, in the place of the "?" that
+    /// OleDbProvider gives.
     /// </summary>
     public class OleDbText : OleDbProvider
     {
@@ -36,7 +38,7 @@ namespace RaltaNo.Tests
 
         public override string AppendDbParameter(string key, object obj, DbCommand cmd)
         {
-            cmd.Parameters.Add(new SQLiteParameter(key, obj));
+            cmd.Parameters.Add(new SQLiteParameter { Value = obj });
             return "?";
         }
 
@@ -116,6 +118,15 @@ namespace RaltaNo.Tests
                 + Environment.NewLine + "SELECT TOP 10 * FROM Employee WHERE  (Department=@p0) AND  NOT Exists(SELECT 1 FROM @tbltemp t WHere t.[username] = Employee.[username]) ORDER BY Username ASC",
                 SqlText.Last.CommandText);
             Assert.Equal("IT", SqlText.Last.Parameters["@p0"].Value);
+            sel = DataProvider.Instance("SqlText").Select();
+            sel.Sequence.Order("Username", OrderView.Asc);
+            Assert.ThrowsAny<Exception>(() => sel.Execute<Employee>(10, 10, "Employee.Username"));
+            Assert.Equal("declare @tbltemp table( Username nvarchar(100)) \n INSERT INTO @tbltemp(Username) SELECT TOP 10 Employee.Username FROM Employee  ORDER BY Username ASC"
+                + Environment.NewLine + "SELECT TOP 10 * FROM Employee WHERE  NOT Exists(SELECT 1 FROM @tbltemp t WHere t.Username = Employee.Username) ORDER BY Username ASC",
+                SqlText.Last.CommandText);
+            SqlCommand dated = new SqlCommand();
+            new SqlProvider().AppendDbParameter("d", new DateTime(2020, 1, 2, 13, 0, 0), dated);
+            Assert.Equal(DbType.DateTime, dated.Parameters[0].DbType);
 
             sel = DataProvider.Instance("OleDbText").Select();
             sel.Where.And("Department", DbOperator.Equal, "IT");
@@ -123,6 +134,12 @@ namespace RaltaNo.Tests
             Assert.Equal("SELECT TOP 10 * FROM Employee WHERE  (Department=? ) AND [username] NOT IN (SELECT TOP 20 [username] FROM Employee  WHERE Department=? )",
                 OleDbText.Last.CommandText);
             Assert.Equal("IT", OleDbText.Last.Parameters[0].Value);
+            Assert.Equal("IT", OleDbText.Last.Parameters[1].Value);
+            sel = DataProvider.Instance("OleDbText").Select();
+            sel.Sequence.Order("Username", OrderView.Asc);
+            Assert.ThrowsAny<Exception>(() => sel.Execute<Employee>(10, 20, "Username"));
+            Assert.Equal("SELECT TOP 10 * FROM Employee WHERE [username] NOT IN (SELECT TOP 20 [username] FROM Employee  ORDER BY Username ASC) ORDER BY Username ASC",
+                OleDbText.Last.CommandText);
         }
     }
 }

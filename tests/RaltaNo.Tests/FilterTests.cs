@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Text;
 using RaltaNo.Common.ExtJs;
 using RaltaNo.Data;
 using RaltaNo.Data.Sql;
@@ -63,6 +64,20 @@ namespace RaltaNo.Tests
             Assert.Equal("Bob,", Select("Born", "Born|date|eq|2020-01-02"));
             Assert.Equal("Ann,", Select("Active", "Active|boolean||true"));
             Assert.Equal("Ann,Bob,", Select("Name", "Other|string||x"));
+        }
+
+        [Fact]
+        public void FiltersJoinInSqlScript()
+        {
+            NameValueCollection form = new NameValueCollection { { "filter[0][field]", "Name" }, { "filter[0][data][type]", "string" },
+                { "filter[0][data][value]", "NULL" }, { "filter[1][field]", "Amount" }, { "filter[1][data][type]", "numeric" },
+                { "filter[1][data][comparison]", "eq" }, { "filter[1][data][value]", "25" } };
+            StringBuilder sb = new StringBuilder("SELECT COUNT(*) FROM Item WHERE 1=1 ");
+            List<object> values = new List<object>();
+            FormFilter filter = new FormFilter(form);
+            filter.AppendFilterToSqlScript("Name", sb, values);
+            filter.AppendFilterToSqlScript("Amount", sb, values);
+            Assert.Equal(1L, DataProvider.Instance().Sqler().ExecuteScalar(sb.ToString(), values.ToArray()));
         }
     }
 }

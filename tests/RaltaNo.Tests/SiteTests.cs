@@ -110,6 +110,7 @@ namespace RaltaNo.Tests
             Assert.Contains("{\"Value\":\"pickDept\"}", values);
             Assert.DoesNotContain("\"pickDept\"},{\"Value\":\"pickDept\"", values);
             Assert.StartsWith("{'items':[", Site.Call(anonymous, "/ent/ely/list/position?root=items"));
+            Assert.StartsWith("{'it\\u0027s':[", Site.Call(anonymous, "/ent/ely/list/position?root=it's"));
         }
 
         [Fact]
@@ -125,6 +126,12 @@ namespace RaltaNo.Tests
         {
             Assert.Contains("\"Password\"", Site.Call(Site.Client(), "/login", "Username=admin&Password=wrong"));
             SignIn();
+            using (SQLiteConnection con = new SQLiteConnection("Data Source=" + Path.Combine(site.Folder, "App_Data/RaltaNo/RaltaNo.db")))
+            {
+                con.Open();
+                string stored = (string)new SQLiteCommand("SELECT Password FROM SysUser WHERE Username='admin'", con).ExecuteScalar();
+                Assert.Equal(stored, RaltaNo.Common.Utility.HashPassword("admin", stored.Split(':')[0]));
+            }
         }
 
         [Fact]
@@ -169,7 +176,9 @@ namespace RaltaNo.Tests
         {
             File.WriteAllText(Path.Combine(site.Folder, "App_Data/Temp/report.txt"), "0123456789");
             Assert.Equal("0123456789", Site.Call(anonymous, "/export?file=report.txt&exp=csv"));
-            Assert.Equal("3456789", Site.Call(anonymous, "/export?file=report.txt", null, "bytes=3-5"));
+            Assert.Equal("3456789", Site.Call(anonymous, "/export?file=report.txt", null, "bytes=3-"));
+            Assert.Equal("345", Site.Call(anonymous, "/export?file=report.txt", null, "bytes=3-5"));
+            Assert.Equal("89", Site.Call(anonymous, "/export?file=report.txt", null, "bytes=-2"));
             Assert.Equal(404, Site.Status(anonymous, "/export?file=../RaltaNo/sqldata.xml"));
         }
 

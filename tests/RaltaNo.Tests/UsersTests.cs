@@ -40,14 +40,15 @@ namespace RaltaNo.Tests
             Database.Clear();
             var sqler = DataProvider.Instance().Sqler();
             const string insert = "INSERT INTO {pfx}SysUser (Username,Password,Alias,Roles) VALUES ({0},{1},{2},{3})";
-            sqler.ExecuteNonQuery(insert, "boss", Utility.EncryptDecrypt("s3cret!"), "The Boss", 1);
-            sqler.ExecuteNonQuery(insert, "clerk", Utility.EncryptDecrypt("pw"), "A Clerk", 4);
+            sqler.ExecuteNonQuery(insert, "boss", Utility.HashPassword("s3cret!"), "The Boss", 1);
+            sqler.ExecuteNonQuery(insert, "clerk", Utility.HashPassword("pw"), "A Clerk", 4);
             sqler.ExecuteNonQuery("INSERT INTO {pfx}SysRoles (RoleId,RoleName) VALUES ({0},{1}),({2},{3})", 4, "Editor", 8, "Admin");
 
             UsersRolesProvider provider = Use("RaltaNo.Configuration.Users.UsersRolesManager");
             Assert.True(provider.CheckPassword("boss", "s3cret!"));
             Assert.False(provider.CheckPassword("boss", "s3cret"));
             Assert.False(provider.CheckPassword("boss", ""));
+            Assert.False(provider.CheckPassword("nobody", "s3cret!"));
             IUser boss = provider.GetHttpMembership(SignedIn("boss"));
             Assert.Equal("The Boss", boss.Alias);
             Assert.Equal("boss", boss.Username);

@@ -37,6 +37,12 @@ namespace RaltaNo.Configuration.Security
             static extern bool LogonUser(string lpszUsername, string lpszDomain, string lpszPassword, int dwLogonType, int dwLogonProvider, ref IntPtr phToken);
 
             /// <summary>
+            /// 关闭登录令牌
+            /// </summary>
+            [DllImport("kernel32.dll", SetLastError = true)]
+            static extern bool CloseHandle(IntPtr hObject);
+
+            /// <summary>
             /// 获取个人信息
             /// </summary>
             [DllImport("Netapi32.dll", CharSet = CharSet.Unicode)]
@@ -79,6 +85,7 @@ namespace RaltaNo.Configuration.Security
 
                 IntPtr token = new IntPtr(0);
                 bool result = LogonUser(username, lpszDomain, pasword, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, ref token);
+                if (result) CloseHandle(token);
                 return result;
             }
 
@@ -86,6 +93,7 @@ namespace RaltaNo.Configuration.Security
             {
                 group = string.Empty;
                 IntPtr bufPtr = IntPtr.Zero;
+                IntPtr groupsPtr = IntPtr.Zero;
                 try
                 {
                     USER_INFO_10 userInfo = new USER_INFO_10();
@@ -95,11 +103,11 @@ namespace RaltaNo.Configuration.Security
 
                         int entriesread;
                         int totalentries;
-                        NetUserGetLocalGroups(domain, userInfo.usri10_name, 0, 0, out bufPtr, 1024, out entriesread, out totalentries);
+                        NetUserGetLocalGroups(domain, userInfo.usri10_name, 0, 0, out groupsPtr, 1024, out entriesread, out totalentries);
                         StringBuilder sb = new StringBuilder();
                         if (entriesread > 0)
                         {
-                            IntPtr groupPtr = bufPtr;
+                            IntPtr groupPtr = groupsPtr;
                             for (int i = 0; i < entriesread; i++)
                             {
                                 sb.Append(',');
@@ -117,20 +125,27 @@ namespace RaltaNo.Configuration.Security
                 finally
                 {
                     if (bufPtr != IntPtr.Zero) NetApiBufferFree(bufPtr);
+                    if (groupsPtr != IntPtr.Zero) NetApiBufferFree(groupsPtr);
                 }
             }
             public static string GetActiveDirectoryUserinfo(string username,string domain, out string group)
             {
                 DirectorySearcher searcher = new DirectorySearcher(domain);
                 searcher.Filter = "(sAMAccountName=" + EscapeLdapFilter(username) + ")";
+                DirectoryEntry p = null;
                 try
                 {
                     searcher.PropertiesToLoad.Add("memberOf");
                     SearchResult reslute = searcher.FindOne();
-                    
+                    if (reslute == null)
+                    {
+                        group = string.Empty;
+                        return string.Empty;
+                    }
+
                     int ret = -1;
                     int endRet = -1;
-                    DirectoryEntry p = reslute.GetDirectoryEntry();
+                    p = reslute.GetDirectoryEntry();
                     StringBuilder sb = new StringBuilder();
 
                     foreach (object item in p.Properties["memberOf"])
@@ -150,6 +165,7 @@ namespace RaltaNo.Configuration.Security
                 }
                 finally
                 {
+                    if (p != null) p.Dispose();
                     searcher.Dispose();
                 }
             }

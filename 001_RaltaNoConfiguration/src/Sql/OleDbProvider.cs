@@ -64,11 +64,14 @@ namespace RaltaNo.Configuration.Sql
                         " ) AND {0} NOT IN (SELECT TOP {1} {0} FROM {2} {3} )",
                             pKey, newIndex, tName, cmd.CommandText.Substring(wIndex)));
                     query.Insert(wIndex + 7, " (");
+                    // The where clause's "?" values are given again for its copy in the subquery.
+                    for (int i = 0, count = cmd.Parameters.Count; i < count; i++)
+                        cmd.Parameters.Add(((ICloneable)cmd.Parameters[i]).Clone());
                 }
                 else
                 {
                     query.Insert(oIndex, string.Format(
-                        " WHERE {0} NOT IN (SELECT TOP {1} {0} FROM {2} )", pKey, newIndex, tName));
+                        " WHERE {0} NOT IN (SELECT TOP {1} {0} FROM {2} {3})", pKey, newIndex, tName, cmd.CommandText.Substring(oIndex)));
                 }
             }
             query.Insert(6, string.Format(" TOP {0}", pSize));

@@ -30,7 +30,7 @@ namespace RaltaNo.Configuration.Sql
                 {
                     if (obj.GetType().Equals(typeof(DateTime)))
                     {
-                        param.DbType = System.Data.DbType.Date;
+                        param.DbType = System.Data.DbType.DateTime;
                         if (Convert.ToDateTime(obj) == DateTime.MinValue)
                         {
                             obj = DBNull.Value;
@@ -62,6 +62,9 @@ namespace RaltaNo.Configuration.Sql
             {
                 pKey = string.Format("[{0}]", pKey.ToLower());
             }
+            // A table-qualified key such as "Employee.Username" names the temp column "Username".
+            string tKey = pKey.Substring(pKey.LastIndexOf('.') + 1);
+            string cKey = pKey.IndexOf('.').Equals(-1) ? tName + "." + pKey : pKey;
 
             cmd.CommandText = query.ToString();
 
@@ -74,7 +77,7 @@ namespace RaltaNo.Configuration.Sql
             {
                 int newIndex = pSize * pIndex;
                 StringBuilder tmpdb =new StringBuilder();
-                tmpdb.AppendFormat("declare @tbltemp table( {0} nvarchar(100)) \n INSERT INTO @tbltemp({0})",pKey);
+                tmpdb.AppendFormat("declare @tbltemp table( {0} nvarchar(100)) \n INSERT INTO @tbltemp({0})",tKey);
                 tmpdb.AppendFormat(" SELECT TOP {2} {0} FROM {1} ",pKey, tName,newIndex);
                
                 if (oIndex == -1) { oIndex = query.Length; }
@@ -84,12 +87,13 @@ namespace RaltaNo.Configuration.Sql
                     query.Insert(wIndex + 7, " (");
                    
                     query.Insert(oIndex +2, string.Format(
-    ") AND  NOT Exists(SELECT 1 FROM @tbltemp t WHere t.{1} = {0}.{1})", tName,pKey));
+    ") AND  NOT Exists(SELECT 1 FROM @tbltemp t WHere t.{0} = {1})", tKey, cKey));
                 }
                 else
                 {
+                    tmpdb.Append(cmd.CommandText.Substring(oIndex));
                     query.Insert(oIndex, string.Format(
-                        " WHERE  NOT Exists(SELECT 1 FROM @tbltemp t WHere t.{1} = {0}.{1})", tName, pKey));
+                        " WHERE  NOT Exists(SELECT 1 FROM @tbltemp t WHere t.{0} = {1})", tKey, cKey));
                 }
 
                 tmpdb.AppendLine();

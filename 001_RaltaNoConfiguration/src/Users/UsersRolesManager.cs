@@ -28,14 +28,14 @@ namespace RaltaNo.Configuration.Users
             WHERE tUser.Username={0}";
 
         private const string SqlRoles = "SELECT RoleId FROM {pfx}SysRoles WHERE RoleName={0}";
-        private const string SqlCheckPwd = "SELECT COUNT(*) FROM {pfx}SysUser WHERE Username={0} AND Password={1}";
+        private const string SqlCheckPwd = "SELECT Password FROM {pfx}SysUser WHERE Username={0}";
 
         public override bool CheckPassword(string username, string password)
         {
             if (!string.IsNullOrEmpty(password))
             {
-                string pwd = Utility.EncryptDecrypt(password);
-                if (Convert.ToInt32(sqler.ExecuteScalar(SqlCheckPwd, username, pwd)) == 1)
+                string pwd = Convert.ToString(sqler.ExecuteScalar(SqlCheckPwd, username));
+                if (pwd == Utility.HashPassword(password, pwd.Split(':')[0]))
                 {
                     return true;
                 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 using RaltaNo.Users;
@@ -80,17 +81,21 @@ namespace RaltaNo.Common
         }
 
         /// <summary>
-        /// The stored form of a password: each printable ASCII character is turned half way round
-        /// the 94 printable characters, so the same call turns it back.
+        /// The stored form of a password: "salt:hash", the salt's text and the PBKDF2 hash of the
+        /// password with it (behind "RaltaNo:", which gives any salt, even the empty one of an
+        /// unknown user, the eight bytes that PBKDF2 needs); a new random salt when salt is null.
         /// </summary>
-        public static string EncryptDecrypt(string text)
+        public static string HashPassword(string password, string salt = null)
         {
-            StringBuilder sb = new StringBuilder(text.Length);
-            foreach (char c in text)
+            if (salt == null)
             {
-                sb.Append(c >= '!' && c <= '~' ? (char)('!' + (c - '!' + 47) % 94) : c);
+                byte[] random = new byte[16];
+                using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+                    rng.GetBytes(random);
+                salt = Convert.ToBase64String(random);
             }
-            return sb.ToString();
+            using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(password, Encoding.UTF8.GetBytes("RaltaNo:" + salt), 10000))
+                return salt + ":" + Convert.ToBase64String(pbkdf2.GetBytes(32));
         }
 
         /// <summary>

@@ -159,7 +159,7 @@ namespace RaltaNo.Common.ExtJs
                         // The literal text NULL matches the empty string, not SQL NULL.
                         if (filter.Value == "NULL")
                         {
-                            sb.AppendFormat("AND {0} = {{{1}}}", filter.Field, olist.Count);
+                            sb.AppendFormat("AND {0} = {{{1}}} ", filter.Field, olist.Count);
                             olist.Add(string.Empty);
                         }
                         else

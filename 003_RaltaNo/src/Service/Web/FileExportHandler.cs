@@ -60,31 +60,41 @@ namespace RaltaNo.Service.Web
                 int i;
                 long filelength = stream.Length;
                 long lstartpos = 0;
+                long lendpos = filelength - 1;
                 if (context.Request.Headers["Range"]!=null)
                 {
                     context.Response.StatusCode = 206;
-                    // The start is the number before the dash: "bytes=100-" and "bytes=100-199"
-                    // both start at 100, and the rest of the file is sent.
-                    lstartpos = long.Parse(context.Request.Headers["Range"].Replace("bytes=", "").Split('-')[0]);
+                    // "bytes=100-" sends from 100 to the end, "bytes=100-199" the bytes 100 to 199
+                    // and "bytes=-100" the last 100; of several ranges only the first is sent.
+                    string[] range = context.Request.Headers["Range"].Replace("bytes=", "").Split(',')[0].Split('-');
+                    if (range[0] == "")
+                    {
+                        lstartpos = Math.Max(0, filelength - long.Parse(range[1]));
+                    }
+                    else
+                    {
+                        lstartpos = long.Parse(range[0]);
+                        if (range[1] != "") lendpos = Math.Min(lendpos, long.Parse(range[1]));
+                    }
                 }
-                if (lstartpos != 0)
+                if (context.Response.StatusCode == 206)
                 {
                     // For a 1000-byte file from 100 this gives "bytes 100-999/1000" and a
                     // Content-Length of 900.
-                    context.Response.AddHeader("Content-Range", "bytes " + lstartpos.ToString() + "-" + (filelength - 1).ToString() + "/" + filelength.ToString());
+                    context.Response.AddHeader("Content-Range", "bytes " + lstartpos.ToString() + "-" + lendpos.ToString() + "/" + filelength.ToString());
                 }
-                context.Response.AddHeader("Content-Length", (filelength - lstartpos).ToString());
+                context.Response.AddHeader("Content-Length", (lendpos + 1 - lstartpos).ToString());
                 context.Response.ContentType = "application/octet-stream";
                 context.Response.AddHeader("Content-Disposition",string.Format("attachment; filename=Export{0}",exportname));
                 stream.Position = lstartpos;
-                filelength = filelength - lstartpos;
+                filelength = lendpos + 1 - lstartpos;
                 // Streams in 10 KB chunks until done or the client disconnects; setting -1 ends
                 // the loop.
                 while (filelength > 0)
                 {
                     if (context.Response.IsClientConnected)
                     {
-                        i = stream.Read(buffer, 0, 10240);
+                        i = stream.Read(buffer, 0, (int)Math.Min(10240, filelength));
                         context.Response.OutputStream.Write(buffer, 0, i);
                         context.Response.Flush();
                         buffer = new byte[10240];
