@@ -31,9 +31,9 @@ namespace RaltaNo.Tests
         }
 
         /// <summary>
-        /// Names of the items that the ExtJS filter fields select, each "field|type|comparison|value".
+        /// The ExtJS filter fields of a form, each "field|type|comparison|value".
         /// </summary>
-        private static string Select(string field, params string[] slots)
+        private static FormFilter Form(params string[] slots)
         {
             NameValueCollection form = new NameValueCollection();
             for (int i = 0; i < slots.Length; i++)
@@ -44,8 +44,16 @@ namespace RaltaNo.Tests
                 form[string.Format("filter[{0}][data][comparison]", i)] = parts[2];
                 form[string.Format("filter[{0}][data][value]", i)] = parts[3];
             }
+            return new FormFilter(form);
+        }
+
+        /// <summary>
+        /// Names of the items that the filter fields select.
+        /// </summary>
+        private static string Select(string field, params string[] slots)
+        {
             ISelecter sel = DataProvider.Instance().Select();
-            new FormFilter(form).AppendFilterToCon(field, sel.Where);
+            Form(slots).AppendFilterToCon(field, sel.Where);
             sel.Sequence.Order("Amount", OrderView.Asc);
             List<string> names = new List<string>();
             foreach (Item item in sel.Execute<Item>(10, 0, "Name"))
@@ -69,12 +77,9 @@ namespace RaltaNo.Tests
         [Fact]
         public void FiltersJoinInSqlScript()
         {
-            NameValueCollection form = new NameValueCollection { { "filter[0][field]", "Name" }, { "filter[0][data][type]", "string" },
-                { "filter[0][data][value]", "NULL" }, { "filter[1][field]", "Amount" }, { "filter[1][data][type]", "numeric" },
-                { "filter[1][data][comparison]", "eq" }, { "filter[1][data][value]", "25" } };
             StringBuilder sb = new StringBuilder("SELECT COUNT(*) FROM Item WHERE 1=1 ");
             List<object> values = new List<object>();
-            FormFilter filter = new FormFilter(form);
+            FormFilter filter = Form("Name|string||NULL", "Amount|numeric|eq|25");
             filter.AppendFilterToSqlScript("Name", sb, values);
             filter.AppendFilterToSqlScript("Amount", sb, values);
             Assert.Equal(1L, DataProvider.Instance().Sqler().ExecuteScalar(sb.ToString(), values.ToArray()));

@@ -30,6 +30,13 @@ namespace RaltaNo.Tests
             }
         }
 
+        private SQLiteConnection OpenDatabase()
+        {
+            SQLiteConnection con = new SQLiteConnection("Data Source=" + Path.Combine(site.Folder, "App_Data/RaltaNo/RaltaNo.db"));
+            con.Open();
+            return con;
+        }
+
         private HttpClient SignIn()
         {
             HttpClient user = Site.Client();
@@ -126,9 +133,8 @@ namespace RaltaNo.Tests
         {
             Assert.Contains("\"Password\"", Site.Call(Site.Client(), "/login", "Username=admin&Password=wrong"));
             SignIn();
-            using (SQLiteConnection con = new SQLiteConnection("Data Source=" + Path.Combine(site.Folder, "App_Data/RaltaNo/RaltaNo.db")))
+            using (SQLiteConnection con = OpenDatabase())
             {
-                con.Open();
                 string stored = (string)new SQLiteCommand("SELECT Password FROM SysUser WHERE Username='admin'", con).ExecuteScalar();
                 Assert.Equal(stored, RaltaNo.Common.Utility.HashPassword("admin", stored.Split(':')[0]));
             }
@@ -153,9 +159,8 @@ namespace RaltaNo.Tests
             string status = Site.Call(user, "/session/getstatus?Group=grid");
             Assert.Contains("\"width\":\"20\"", status);
             Assert.Contains("\"height\":\"5\"", status);
-            using (SQLiteConnection con = new SQLiteConnection("Data Source=" + Path.Combine(site.Folder, "App_Data/RaltaNo/RaltaNo.db")))
+            using (SQLiteConnection con = OpenDatabase())
             {
-                con.Open();
                 SQLiteCommand cmd = new SQLiteCommand("INSERT INTO SysStatus ([Key],[Group],[Value],Username) VALUES ('width','grid','1',@user)", con);
                 cmd.Parameters.AddWithValue("@user", "RaltaNo");
                 cmd.ExecuteNonQuery();

@@ -62,9 +62,6 @@ namespace RaltaNo.Configuration.Sql
             {
                 pKey = string.Format("[{0}]", pKey.ToLower());
             }
-            // A table-qualified key such as "Employee.Username" names the temp column "Username".
-            string tKey = pKey.Substring(pKey.LastIndexOf('.') + 1);
-            string cKey = pKey.IndexOf('.').Equals(-1) ? tName + "." + pKey : pKey;
 
             cmd.CommandText = query.ToString();
 
@@ -76,6 +73,9 @@ namespace RaltaNo.Configuration.Sql
             if (pIndex > 0)
             {
                 int newIndex = pSize * pIndex;
+                // A table-qualified key such as "Employee.Username" names the temp column "Username".
+                string tKey = pKey.Substring(pKey.LastIndexOf('.') + 1);
+                string cKey = pKey.IndexOf('.').Equals(-1) ? tName + "." + pKey : pKey;
                 StringBuilder tmpdb =new StringBuilder();
                 tmpdb.AppendFormat("declare @tbltemp table( {0} nvarchar(100)) \n INSERT INTO @tbltemp({0})",tKey);
                 tmpdb.AppendFormat(" SELECT TOP {2} {0} FROM {1} ",pKey, tName,newIndex);
