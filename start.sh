@@ -10,7 +10,7 @@ SITE=$(realpath "${SITE_DIR:-site}")
 RUN=${RUN_DIR:-/tmp/raltano-site-$PORT}
 [ "${SKIP_BUILD:-}" = 1 ] || dotnet build RaltaNo.slnx -v q -nologo
 mkdir -p "$SITE/bin" "$SITE/App_Data/Temp" "$RUN"
-cp 001_RaltaNoConfiguration/bin/Debug/net48/* 002_RaltaNoEnterprise/bin/Debug/net48/RaltaNo.Enterprise.* "$SITE/bin/"
+cp RaltaNo.Configuration/bin/Debug/net48/* RaltaNo.Enterprise/bin/Debug/net48/RaltaNo.Enterprise.* "$SITE/bin/"
 cat > "$RUN/nginx.conf" <<CONF
 worker_processes 1;
 daemon off;
