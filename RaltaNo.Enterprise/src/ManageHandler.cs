@@ -27,10 +27,10 @@ namespace RaltaNo.Enterprise
 
         private string _Distinction;
 
-        public static Employee GetEmployeeByEmployeCode(string empolyeCode)
+        public static Employee GetEmployeeByEmployeCode(string employeCode)
         {
             ISelecter sel = EnterpriseUtility.DbProvider.Select();
-            sel.Where.And("EmployeCode", DbOperator.Equal, empolyeCode);
+            sel.Where.And("EmployeCode", DbOperator.Equal, employeCode);
             Employee employe = sel.ExecuteSingle<Employee>();
     
             return employe;
@@ -216,8 +216,8 @@ namespace RaltaNo.Enterprise
                 //不存在则注册 
                 if (sel.Count<Employee>() == 0)
                 {
-                    IInserter inser = EnterpriseUtility.DbProvider.Insert();
-                    inser.Execute<Employee>(new Employee[] { emp });
+                    IInserter inserter = EnterpriseUtility.DbProvider.Insert();
+                    inserter.Execute<Employee>(new Employee[] { emp });
                     context.Response.Write(new JsonFormResponse(true));
                 }
                 else
@@ -304,9 +304,9 @@ namespace RaltaNo.Enterprise
             Position
         }
 
-        private void PrototypeList(string Prefix)
+        private void PrototypeList(string prefix)
         {
-            EmployePrototype pro = (EmployePrototype)Utility.EnumParse(Prefix, EmployePrototype.Department);
+            EmployePrototype pro = (EmployePrototype)Utility.EnumParse(prefix, EmployePrototype.Department);
 
 
             StringBuilder sbuilder = new StringBuilder();
@@ -326,7 +326,7 @@ namespace RaltaNo.Enterprise
             Response.Write(sbuilder);
         }
 
-        private void SearchList(string LineMgr)
+        private void SearchList(string lineMgr)
         {
             Response.Clear();
             NameValueCollection form = Request.Form;
@@ -352,13 +352,13 @@ namespace RaltaNo.Enterprise
                 ffilter.AppendFilterToCon("Phone", sel.Where);
                 ffilter.AppendFilterToCon("Mobile", sel.Where);
                 ffilter.AppendFilterToCon("Position", sel.Where);
-                if (string.IsNullOrEmpty(LineMgr))
+                if (string.IsNullOrEmpty(lineMgr))
                 {
                     ffilter.AppendFilterToCon("LineMgr", sel.Where);   
                 }
                 else
                 {
-                    sel.Where.And("LineMgr", DbOperator.Equal, LineMgr);
+                    sel.Where.And("LineMgr", DbOperator.Equal, lineMgr);
                 }
                 if (!string.IsNullOrEmpty(sort))
                 {
@@ -464,19 +464,19 @@ namespace RaltaNo.Enterprise
         /// </summary>
         private void UpdateLineMgr() 
         {
-            string Username = Request.Params.Get("Username");
+            string usernames = Request.Params.Get("Username");
             
 
-            if (!string.IsNullOrEmpty(Username))
+            if (!string.IsNullOrEmpty(usernames))
             {
-                string[] users = Username.Split(',');
-                string _LineMgr = Request.Params.Get("LineMgr");
-                foreach (string _username in users)
+                string[] users = usernames.Split(',');
+                string lineMgr = Request.Params.Get("LineMgr");
+                foreach (string username in users)
                 {
-                    Employee emp = Employee.GetEmployeeByUsername(_username);
-                    emp.LineMgr = _LineMgr;
+                    Employee emp = Employee.GetEmployeeByUsername(username);
+                    emp.LineMgr = lineMgr;
                     IUpdater upd = EnterpriseUtility.DbProvider.Update();
-                    upd.Where.And("Username", DbOperator.Equal, _username);
+                    upd.Where.And("Username", DbOperator.Equal, username);
 
 
                     if (upd.Execute(emp, "LineMgr") == 0)
@@ -498,10 +498,10 @@ namespace RaltaNo.Enterprise
         }
         private void MgrUpdateEmploy()
         {
-            string Username = Request.Params.Get("Username");
-            if (!string.IsNullOrEmpty(Username))
+            string username = Request.Params.Get("Username");
+            if (!string.IsNullOrEmpty(username))
             {
-                Employee emp = Employee.GetEmployeeByUsername(Username);
+                Employee emp = Employee.GetEmployeeByUsername(username);
 
                 Reflection.SetProperty(emp, Request.Form);
 
@@ -529,10 +529,10 @@ namespace RaltaNo.Enterprise
         }
         private void UpdateEmploy()
         {
-            string Username = Request.Params.Get("Username");
-            if (!string.IsNullOrEmpty(Username))
+            string username = Request.Params.Get("Username");
+            if (!string.IsNullOrEmpty(username))
             {
-                Employee emp = Employee.GetEmployeeByUsername(Username);
+                Employee emp = Employee.GetEmployeeByUsername(username);
 
                 Reflection.SetProperty(emp, Request.Form);
 

@@ -53,7 +53,7 @@ namespace RaltaNo.Configuration.Security
                 out IntPtr bufptr);
 
             /// <summary>
-            /// 释放林外内存
+            /// 释放缓冲区内存
             /// </summary>
             [DllImport("Netapi32.dll")]
             private static extern int NetApiBufferFree(IntPtr Buffer);
@@ -77,19 +77,19 @@ namespace RaltaNo.Configuration.Security
             /// <summary>
             /// 检查用户
             /// </summary>
-            public static bool CheckWindowUser(string lpszDomain, string username, string pasword)
+            public static bool CheckWindowUser(string lpszDomain, string username, string password)
             {
                 const int LOGON32_LOGON_INTERACTIVE = 2;
 
                 const int LOGON32_PROVIDER_DEFAULT = 0;
 
                 IntPtr token = new IntPtr(0);
-                bool result = LogonUser(username, lpszDomain, pasword, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, ref token);
+                bool result = LogonUser(username, lpszDomain, password, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, ref token);
                 if (result) CloseHandle(token);
                 return result;
             }
 
-            public static string GetWodinwUserInfo(string username, string domain, out string group)
+            public static string GetWindowUserInfo(string username, string domain, out string group)
             {
                 group = string.Empty;
                 IntPtr bufPtr = IntPtr.Zero;
@@ -132,12 +132,12 @@ namespace RaltaNo.Configuration.Security
             {
                 DirectorySearcher searcher = new DirectorySearcher(domain);
                 searcher.Filter = "(sAMAccountName=" + EscapeLdapFilter(username) + ")";
-                DirectoryEntry p = null;
+                DirectoryEntry entry = null;
                 try
                 {
                     searcher.PropertiesToLoad.Add("memberOf");
-                    SearchResult reslute = searcher.FindOne();
-                    if (reslute == null)
+                    SearchResult result = searcher.FindOne();
+                    if (result == null)
                     {
                         group = string.Empty;
                         return string.Empty;
@@ -145,10 +145,10 @@ namespace RaltaNo.Configuration.Security
 
                     int ret = -1;
                     int endRet = -1;
-                    p = reslute.GetDirectoryEntry();
+                    entry = result.GetDirectoryEntry();
                     StringBuilder sb = new StringBuilder();
 
-                    foreach (object item in p.Properties["memberOf"])
+                    foreach (object item in entry.Properties["memberOf"])
                     {
                         string fullName = item.ToString();
                         ret = fullName.IndexOf("=", 1);
@@ -161,11 +161,11 @@ namespace RaltaNo.Configuration.Security
                         sb.Append(',');
                     }
                     group = sb.Length > 0 ? sb.ToString(0, sb.Length - 1) : string.Empty;
-                    return p.Properties["displayName"][0].ToString();
+                    return entry.Properties["displayName"][0].ToString();
                 }
                 finally
                 {
-                    if (p != null) p.Dispose();
+                    if (entry != null) entry.Dispose();
                     searcher.Dispose();
                 }
             }
@@ -230,7 +230,7 @@ namespace RaltaNo.Configuration.Security
                 }
                 else
                 {
-                    _Alias = WindowAPI.GetWodinwUserInfo(username, domain, out roles);
+                    _Alias = WindowAPI.GetWindowUserInfo(username, domain, out roles);
                 }
             }
 

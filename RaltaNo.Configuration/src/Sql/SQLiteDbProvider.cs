@@ -47,7 +47,7 @@ namespace RaltaNo.Configuration.Sql
             return cmd.CommandText;
         }
 
-        public override string ConntionString
+        public override string ConnectionString
         {
             get
             {

@@ -103,7 +103,7 @@ namespace RaltaNo.Configuration.Sql
                 return cmd.CommandText;
         }
 
-        public override string ConntionString
+        public override string ConnectionString
         {
             get { return Provider.Attributes["conString"]; }
         }

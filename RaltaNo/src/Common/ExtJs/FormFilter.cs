@@ -7,7 +7,7 @@ using RaltaNo.Data.Sql;
 namespace RaltaNo.Common.ExtJs
 {
     /// <summary>
-    /// 处理ExtJS Gird 中传递字段的格式化
+    /// 处理ExtJS Grid 中传递字段的格式化
     /// </summary>
     public class FormFilter
     {
@@ -17,10 +17,10 @@ namespace RaltaNo.Common.ExtJs
         /// </summary>
         private NameValueCollection Form;
         /// <summary>
-        /// Slot count taken at construction; GetFilter scans filter[0] to filter[Nubmer-1], which
+        /// Slot count taken at construction; GetFilter scans filter[0] to filter[Number-1], which
         /// covers every index because each filter slot adds at least one key.
         /// </summary>
-        private int Nubmer = 0;
+        private int Number = 0;
         /// <summary>
         /// 从请求中得到表单
         /// </summary>
@@ -28,7 +28,7 @@ namespace RaltaNo.Common.ExtJs
         {
             // The copy constructor copies the entries of form; a null form would throw here.
             Form = new NameValueCollection(4, form);
-            Nubmer = Form.Count;
+            Number = Form.Count;
         }
         /// <summary>
         /// 得到条件构造
@@ -37,7 +37,7 @@ namespace RaltaNo.Common.ExtJs
         {
             Filter filter = new Filter();
             filter.Field = field;
-            for (int i = 0; i < Nubmer; i++)
+            for (int i = 0; i < Number; i++)
             {
                 string name = string.Format("filter[{0}][field]", i);
                 if (Form[name] == field)

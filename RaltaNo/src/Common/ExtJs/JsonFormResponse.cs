@@ -4,7 +4,7 @@ using System.Text;
 namespace RaltaNo.Common.ExtJs
 {
     /// <summary>
-    /// Jsonm表单返回值，用于返回一个JSON值，用于客户端判断输入提交成功与否
+    /// Json表单返回值，用于返回一个JSON值，用于客户端判断输入提交成功与否
     /// </summary>
     public class JsonFormResponse
     {

@@ -26,7 +26,7 @@ namespace RaltaNo.Data.Sql
         /// </summary>
         public abstract string GetPaginationText(string tName, int pIndex, int pSize, string pKey, DbCommand cmd);
 
-        public abstract string ConntionString { get; }
+        public abstract string ConnectionString { get; }
 
         public abstract DbConnection CreateConnection(string conString);
     }

@@ -41,7 +41,7 @@ namespace RaltaNo.Data.Sql
         /// </summary>
         internal DbCommand CreateCommand(string sql, object[] values)
         {
-            DbCommand cmd = Db.CreateConnection(Db.ConntionString).CreateCommand();
+            DbCommand cmd = Db.CreateConnection(Db.ConnectionString).CreateCommand();
             cmd.CommandText = Regex.Replace(sql.Replace("{pfx}", Db.Prefixion), @"\{(\d+)\}",
                 m => Db.AppendDbParameter("p" + cmd.Parameters.Count, values[int.Parse(m.Groups[1].Value)], cmd));
             return cmd;

@@ -29,12 +29,12 @@ namespace RaltaNo.Service.Web
             context.Response.Write('[');
             StringBuilder sb = new StringBuilder();
             ProviderConfiguration config = ProviderConfiguration.GetProviderFile(Utility.MapPath("~/App_Data/RaltaNo/sqldata.xml"));
-            IDictionaryEnumerator pre = config.Providers.GetEnumerator();
-            while (pre.MoveNext())
+            IDictionaryEnumerator enumerator = config.Providers.GetEnumerator();
+            while (enumerator.MoveNext())
             {
                 // Every name gets a leading comma, and ToString(1, ...) drops the first one.
                 sb.Append(',');
-                JsonSerializer.Serialize(pre.Key,sb);
+                JsonSerializer.Serialize(enumerator.Key,sb);
             }
             if (sb.Length > 0)
             {

@@ -10,7 +10,7 @@ using System.IO;
 namespace RaltaNo.Service.Web
 {
     /// <summary>
-    /// 分布式Session,实现SessionStateSotreProvider接口时会导致无法重写分页，暂时使用一般处理程序解决。
+    /// 分布式Session,实现SessionStateStoreProvider接口时会导致无法重写分页，暂时使用一般处理程序解决。
     /// </summary>
     public class SessionHandler : IHttpHandler
     {

@@ -30,21 +30,21 @@ namespace RaltaNo.Service.Web
         {
             // The request prefix picks the resource name; attributes give the prefix, suffix and
             // default.
-            string g = Utility.GetRequestPrefix(context.Request);
-            string f = Provider.Attributes["prefix"];
-            string s = Provider.Attributes["suffix"];
+            string name = Utility.GetRequestPrefix(context.Request);
+            string prefix = Provider.Attributes["prefix"];
+            string suffix = Provider.Attributes["suffix"];
             // With prefix "a" and suffix "js", a request "X" gives "a.x.js" (lowercased unless
             // lower is "false"), and an empty request gives "a.{default}.js".
-            string z = string.IsNullOrEmpty(g)?
-                string.Format("{0}.{2}.{1}", f, s, Provider.Attributes["default"])
-                : string.Format("{1}.{0}.{2}", Provider.Attributes["lower"] == "false" ? g : g.ToLower(), f, s);
-            string url = new Page().ClientScript.GetWebResourceUrl(Type.GetType(Provider.Attributes["rtype"]), z);
+            string resourceName = string.IsNullOrEmpty(name)?
+                string.Format("{0}.{2}.{1}", prefix, suffix, Provider.Attributes["default"])
+                : string.Format("{1}.{0}.{2}", Provider.Attributes["lower"] == "false" ? name : name.ToLower(), prefix, suffix);
+            string url = new Page().ClientScript.GetWebResourceUrl(Type.GetType(Provider.Attributes["rtype"]), resourceName);
             int i = url.IndexOf('?');
             // Rewrites the request to the standard resource URL so AssemblyResourceLoader serves
             // it; the URL is expected to contain a query string.
             context.RewritePath(url.Substring(0, i), string.Empty, url.Substring(i + 1));
-            IHttpHandler h = new AssemblyResourceLoader();
-            h.ProcessRequest(context);
+            IHttpHandler handler = new AssemblyResourceLoader();
+            handler.ProcessRequest(context);
         }
         #endregion
     }
