@@ -31,17 +31,13 @@ namespace RaltaNo.Enterprise
         {
             ISelecter sel = EnterpriseUtility.DbProvider.Select();
             sel.Where.And("EmployeCode", DbOperator.Equal, employeCode);
-            Employee employe = sel.ExecuteSingle<Employee>();
-    
-            return employe;
+            return sel.ExecuteSingle<Employee>();
         }
         public static Employee GetEmployeeByUsername(string username)
         {
             ISelecter sel = EnterpriseUtility.DbProvider.Select();
             sel.Where.And("Username", DbOperator.Equal, username);
-            Employee employe = sel.ExecuteSingle<Employee>();
-        
-            return employe;
+            return sel.ExecuteSingle<Employee>();
         }
         public string EmployeCode
         {
@@ -123,7 +119,6 @@ namespace RaltaNo.Enterprise
         {
             context.Response.Clear();
             NameValueCollection form = context.Request.Form;
-            int count = form.Count;
             int start = Utility.IntParse(form.Get("start"), 0);
             int limit = Utility.IntParse(form.Get("limit"), 100);
 
@@ -262,10 +257,8 @@ namespace RaltaNo.Enterprise
             if (user != null)
             {
                 NameValueCollection form = Request.Form;
-                int count = form.Count;
                 int start = Utility.IntParse(form.Get("start"), 0);
                 int limit = Utility.IntParse(form.Get("limit"), 100);
-                string task = form.Get("task");
                 string sort = form.Get("sort");
                 string dir = form.Get("dir");
                 FormFilter ffilter = new FormFilter(form);
@@ -330,10 +323,8 @@ namespace RaltaNo.Enterprise
         {
             Response.Clear();
             NameValueCollection form = Request.Form;
-            int count = form.Count;
             int start = Utility.IntParse(form.Get("start"), 0);
             int limit = Utility.IntParse(form.Get("limit"), 100);
-            string task = form.Get("task");
             string sort = form.Get("sort");
             string dir = form.Get("dir");
             FormFilter ffilter = new FormFilter(form);

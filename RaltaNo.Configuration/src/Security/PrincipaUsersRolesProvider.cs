@@ -16,8 +16,7 @@ namespace RaltaNo.Configuration.Security
         {
             if (context.User.Identity.IsAuthenticated)
             {
-                var usr = new PrincipaUser(context.User);
-                return usr;
+                return new PrincipaUser(context.User);
             }
             return null;
         }

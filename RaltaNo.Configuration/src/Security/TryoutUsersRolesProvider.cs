@@ -14,8 +14,7 @@ namespace RaltaNo.Configuration.Security
         {
             if (context.User.Identity.IsAuthenticated)
             {
-                var TryoutUser = new TryoutUser(context.User.Identity.Name);
-                return TryoutUser;
+                return new TryoutUser(context.User.Identity.Name);
             }
             return null;
         }

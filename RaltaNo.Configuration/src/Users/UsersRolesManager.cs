@@ -47,8 +47,7 @@ namespace RaltaNo.Configuration.Users
         {
             if (context.User.Identity.IsAuthenticated)
             {
-                var usr = new SysUser(context.User.Identity.Name);
-                return usr;
+                return new SysUser(context.User.Identity.Name);
             }
             return null;
         }

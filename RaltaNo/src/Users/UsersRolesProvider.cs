@@ -5,7 +5,7 @@ namespace RaltaNo.Users
     public abstract class UsersRolesProvider: ReferProvider
     {
         /// <summary>
-        /// Shared name; SessionHandler uses the same text as the default username.
+        /// Shared name; SessionHandler reads the default settings under this username.
         /// </summary>
         public const string Sharename = "RaltaNo";
         private static UsersRolesProvider objProvider;

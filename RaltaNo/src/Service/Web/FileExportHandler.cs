@@ -94,10 +94,9 @@ namespace RaltaNo.Service.Web
                 {
                     if (context.Response.IsClientConnected)
                     {
-                        i = stream.Read(buffer, 0, (int)Math.Min(10240, filelength));
+                        i = stream.Read(buffer, 0, (int)Math.Min(buffer.Length, filelength));
                         context.Response.OutputStream.Write(buffer, 0, i);
                         context.Response.Flush();
-                        buffer = new byte[10240];
                         filelength = filelength - i;
                     }
                     else

@@ -6,6 +6,7 @@ using RaltaNo.Common;
 using RaltaNo.Data;
 using RaltaNo.Data.Serialization;
 using RaltaNo.Data.Sql;
+using RaltaNo.Users;
 using System.IO;
 namespace RaltaNo.Service.Web
 {
@@ -85,7 +86,7 @@ namespace RaltaNo.Service.Web
                         {
                             // When the user has no settings in the group, the rows stored under
                             // the shared "RaltaNo" username serve as defaults.
-                            dt = sqler.ExecuteTable(GetStatus, group, "RaltaNo");
+                            dt = sqler.ExecuteTable(GetStatus, group, UsersRolesProvider.Sharename);
                         }
                         Hashtable ht = new Hashtable();
                         for (int i = 0; i < dt.Rows.Count; i++)

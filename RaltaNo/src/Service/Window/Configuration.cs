@@ -26,10 +26,10 @@ namespace RaltaNo.Service.Window
             // One table is reused; each object receives only the current Provider because the key
             // is overwritten.
             Hashtable para = new Hashtable();
-            var pre = config.Providers.GetEnumerator();
-            while (pre.MoveNext())
+            var enumerator = config.Providers.GetEnumerator();
+            while (enumerator.MoveNext())
             {
-                Provider pr = pre.Value as Provider;
+                Provider pr = enumerator.Value as Provider;
                 // Providers without an EventKey get "RaltaNo", so each service has a value to
                 // use.
                 if (string.IsNullOrEmpty(pr.Attributes["EventKey"]))
@@ -37,13 +37,12 @@ namespace RaltaNo.Service.Window
                     pr.Attributes["EventKey"] = "RaltaNo";
                 }
                 para["Provider"] = pr;
-                Type t = Type.GetType(pr.Type);
-                object o = Activator.CreateInstance(t);
+                object o = Activator.CreateInstance(Type.GetType(pr.Type));
                 Reflection.SetProperty(o, para);
                 // Created objects that are not ServiceBase are dropped silently.
-                if (o is ServiceBase)
+                if (o is ServiceBase service)
                 {
-                    list.Add(o as ServiceBase);
+                    list.Add(service);
                 }
             }
             return list.ToArray();
