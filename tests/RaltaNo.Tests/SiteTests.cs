@@ -45,7 +45,7 @@ namespace RaltaNo.Tests
         }
 
         [Fact]
-        public void Job01EmployeePage()
+        public void EmployeePage()
         {
             Assert.Contains("action=\"/ent/ely/insert\"", Site.Call(anonymous, "/ent"));
             Assert.Contains("<form", Site.Call(anonymous, "/ent/employe"));
@@ -53,7 +53,7 @@ namespace RaltaNo.Tests
         }
 
         [Fact]
-        public void Job02FindEmployees()
+        public void FindEmployees()
         {
             Add("find", 2);
             string found = Site.Call(anonymous, "/ent/ely/find?query=find-E");
@@ -63,7 +63,7 @@ namespace RaltaNo.Tests
         }
 
         [Fact]
-        public void Job03AddEmployee()
+        public void AddEmployee()
         {
             Assert.Equal(Success, Site.Call(anonymous, "/ent/ely/insert", "Username=add1&EnglishName=Ann"));
             Assert.Contains("\"Username\":\"当前员工已存在\"},\"success\":false", Site.Call(anonymous, "/ent/ely/insert", "Username=add1"));
@@ -71,7 +71,7 @@ namespace RaltaNo.Tests
         }
 
         [Fact]
-        public void Job04EditEmployee()
+        public void EditEmployee()
         {
             Add("edit", 2);
             Assert.Equal(Success, Site.Call(anonymous, "/ent/ely/update", "Username=edit1&Email=a@b.c"));
@@ -85,7 +85,7 @@ namespace RaltaNo.Tests
         }
 
         [Fact]
-        public void Job05ReassignLineManager()
+        public void ReassignLineManager()
         {
             Add("line", 2);
             Assert.Equal(Success, Site.Call(anonymous, "/ent/ely/update/line?Username=line1,line2&LineMgr=boss"));
@@ -94,7 +94,7 @@ namespace RaltaNo.Tests
         }
 
         [Fact]
-        public void Job06ListEmployees()
+        public void ListEmployees()
         {
             Add("grid", 3);
             string page = Site.Call(anonymous, "/ent/ely/list", "start=1&limit=1&sort=Username&dir=DESC"
@@ -109,7 +109,7 @@ namespace RaltaNo.Tests
         }
 
         [Fact]
-        public void Job07DistinctValues()
+        public void DistinctValues()
         {
             Add("pick", 2);
             string values = Site.Call(anonymous, "/ent/ely/list/Department");
@@ -121,7 +121,7 @@ namespace RaltaNo.Tests
         }
 
         [Fact]
-        public void Job08Underlings()
+        public void Underlings()
         {
             Add("down", 2);
             Assert.EndsWith(",total:2}", Site.Call(SignIn(), "/ent/ely/down", "LineMgr=downmgr"));
@@ -129,7 +129,7 @@ namespace RaltaNo.Tests
         }
 
         [Fact]
-        public void Job09SignIn()
+        public void SignInChecksTheStoredHash()
         {
             Assert.Contains("\"Password\"", Site.Call(Site.Client(), "/login", "Username=admin&Password=wrong"));
             SignIn();
@@ -141,7 +141,7 @@ namespace RaltaNo.Tests
         }
 
         [Fact]
-        public void Job10SessionStore()
+        public void SessionStore()
         {
             string id = Site.Call(anonymous, "/session/set", "<s>1</s>");
             Assert.Equal("<s>1</s>", Site.Call(anonymous, "/session/get?ID=" + id));
@@ -150,7 +150,7 @@ namespace RaltaNo.Tests
         }
 
         [Fact]
-        public void Job11UserSettings()
+        public void UserSettings()
         {
             HttpClient user = SignIn();
             Site.Call(user, "/session/setstatus?Group=grid&Key=width&Value=10");
@@ -170,14 +170,14 @@ namespace RaltaNo.Tests
         }
 
         [Fact]
-        public void Job12ConnectionNames()
+        public void ConnectionNames()
         {
             string names = Site.Call(anonymous, "/constr");
             Assert.True(names == "[\"Default\",\"EnterpriseProvider\"]" || names == "[\"EnterpriseProvider\",\"Default\"]", names);
         }
 
         [Fact]
-        public void Job13FileExport()
+        public void FileExport()
         {
             File.WriteAllText(Path.Combine(site.Folder, "App_Data/Temp/report.txt"), "0123456789");
             Assert.Equal("0123456789", Site.Call(anonymous, "/export?file=report.txt&exp=csv"));
@@ -188,14 +188,14 @@ namespace RaltaNo.Tests
         }
 
         [Fact]
-        public void Job14DispatchByProviderFile()
+        public void DispatchByProviderFile()
         {
             Assert.Contains("<form", Site.Call(anonymous, "/res/employe"));
             Assert.Equal(404, Site.Status(anonymous, "/nosuch"));
         }
 
         [Fact]
-        public void Job15EmbeddedWebResource()
+        public void EmbeddedWebResource()
         {
             Assert.Contains("<form", Site.Call(anonymous, "/res"));
             Assert.Contains("<form", Site.Call(anonymous, "/res/EMPLOYE"));
